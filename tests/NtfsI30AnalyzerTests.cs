@@ -227,7 +227,7 @@ namespace GarveZa.Tests
 		[Fact]
 		public void SubNodeVcnOfNonLastEntryFollowsNamePadding ()
 		{
-			byte[] dump = RootNode (0, FileEntry ("sub.txt", 1, 1, 0x77), LastEntry (2));
+			byte[] dump = RootNode (0, FileEntry ("subdir", 1, 1, 0x77), LastEntry (2));
 
 			var (code, output) = RunOn (dump, "-r");
 
