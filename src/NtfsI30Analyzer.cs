@@ -9,6 +9,11 @@ namespace GarveZa
 	/// </summary>
 	public class NtfsI30Analyzer
 	{
+		// Start of the INDX record and its update sequence array, whose words are put back over
+		// the last two bytes of each 512-byte sector as the record is read.
+		private long _recordStart;
+		private byte[] _updSeqArray;
+
 		/// <summary>
 		/// Main method of the program.
 		/// </summary>
@@ -254,6 +259,8 @@ namespace GarveZa
 			// Update sequence array
             indxHdr.UpdSeqArray = this.ReadBytesFromStream(reader, indxHdr.UsnAndArraySize * 2 - 2);
             Console.WriteLine("Update sequence array: {0}", this.FormatBytes(indxHdr.UpdSeqArray));
+			_recordStart = headerStart;
+			_updSeqArray = indxHdr.UpdSeqArray;
 
 			// Skip to the end of the header
 			this.ReadBytesFromStream(reader,
@@ -432,10 +439,19 @@ namespace GarveZa
 		/// <returns>The bytes read.</returns>
 		public byte[] ReadBytesFromStream (FileStream reader, int length)
 		{
+			long start = reader.Position;
 			byte[] val = new byte[length];
 			int count = reader.Read (val, 0, length);
 			if (count != length)
 				Array.Resize<byte> (ref val, count);
+			// Puts back the saved bytes that the USN replaced at the end of each sector.
+			if (_updSeqArray != null)
+				for (int i = 0; i < _updSeqArray.Length; i++)
+				{
+					long at = _recordStart + (i / 2 + 1) * 512 - 2 + i % 2 - start;
+					if (at >= 0 && at < count)
+						val[at] = _updSeqArray[i];
+				}
 			return val;
 		}
 		

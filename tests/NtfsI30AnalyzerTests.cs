@@ -108,12 +108,13 @@ namespace GarveZa.Tests
 		}
 
 		/// <summary>
-		/// A standard INDX record: header, update sequence array, then the entries from 0x40.
+		/// A standard INDX record: header, update sequence array, then the entries from 0x40. The
+		/// last two bytes of each whole 512-byte sector move to the array, and the USN takes their place.
 		/// </summary>
 		static byte[] IndxRecord (params byte[][] entries)
 		{
 			byte[] body = entries.SelectMany (e => e).ToArray ();
-			return Bytes (w =>
+			byte[] record = Bytes (w =>
 			{
 				w.Write (Encoding.ASCII.GetBytes ("INDX"));
 				w.Write ((ushort) 0x28);
@@ -128,6 +129,12 @@ namespace GarveZa.Tests
 				w.Write (new byte[0x40 - 0x2A]);
 				w.Write (body);
 			});
+			for (int sector = 0; sector < 2 && (sector + 1) * 512 <= record.Length; sector++)
+			{
+				Array.Copy (record, (sector + 1) * 512 - 2, record, 0x2A + sector * 2, 2);
+				Array.Copy (record, 0x28, record, (sector + 1) * 512 - 2, 2);
+			}
+			return record;
 		}
 
 		/// <summary>
@@ -172,6 +179,20 @@ namespace GarveZa.Tests
 			}
 			Assert.Equal ("Index flags: 0002 (IsLastEntry)", lines[lines.Length - 4]);
 			Assert.Equal (string.Format ("Parsing complete. Now at {0:X4}", dump.Length), lines[lines.Length - 2]);
+		}
+
+		[Fact]
+		public void IndxRecordPutsBackSectorEndBytes ()
+		{
+			byte[] dump = IndxRecord (FileEntry ("file-0001.txt", 1), FileEntry ("file-0002.txt", 1),
+			                          FileEntry ("file-0003.txt", 1), FileEntry ("spans-sector-boundary.txt", 1),
+			                          LastEntry (2));
+
+			var (code, output) = RunOn (dump);
+
+			Assert.Equal (0, code);
+			Assert.Contains ("File name: spans-sector-boundary.txt", output);
+			Assert.Contains (string.Format ("Parsing complete. Now at {0:X4}", dump.Length), output);
 		}
 
 		[Fact]
