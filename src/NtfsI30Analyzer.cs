@@ -23,7 +23,7 @@ namespace GarveZa
 		{
 			// Creates a fresh analyzer per run and returns its exit code directly: 0 on success, 2
 			// on a usage error, 1 on any other failure.
-			return ((new NtfsI30Analyzer ()).DoThings (args));
+			return new NtfsI30Analyzer ().Run (args);
 		}
 
 		/// <summary>
@@ -31,7 +31,7 @@ namespace GarveZa
 		/// </summary>
 		/// <param name="args">Arguments.</param>
 		/// <returns>Exit code of the program.</returns>
-		public int DoThings (string[] args)
+		public int Run (string[] args)
 		{
 			// Set after "-o" so that the next argument is taken as the offset value, even if that
 			// argument begins with "-".
