@@ -109,13 +109,13 @@ namespace GarveZa
 						// FormatException.
 						offset = int.Parse (offsetNumStr);
 					}
-					catch (System.OverflowException e)
+					catch (System.OverflowException)
 					{
 						Console.WriteLine("Offset {0} is too large or too small.", offsetNumStr);
 						ShowHelp();
 						return 2;
 					}
-					catch (System.FormatException e)
+					catch (System.FormatException)
 					{
 						Console.WriteLine("Offset {0} is not an integer.", offsetNumStr);
 						ShowHelp();
@@ -127,7 +127,7 @@ namespace GarveZa
 				Analyze(filePath, offset, isRootHeader);
 				return 0;
 			}
-			catch (I30ArgumentException e)
+			catch (I30ArgumentException)
 			{
 				ShowHelp();
 				return 2;
@@ -180,7 +180,6 @@ namespace GarveZa
 				else
 					indxHdr = ParseHeader (dumpFileReader);
 				bool isLastEntry;
-				NtfsIndexEntry indxEnt;
 				// Loops while the bytes consumed since the header, minus the excluded prefix, are
 				// below IndexEntrySize. For a standard header with IndexEntrySize 0x200, parsing
 				// stops once Position reaches the header start + 24 + 0x200. The loop does not
@@ -188,7 +187,7 @@ namespace GarveZa
 				// depends on the stream advancing.
 				while (dumpFileReader.Position - indxHdrOffset - indxHdr.OffsetExcluded < indxHdr.IndexEntrySize)
 				{
-					indxEnt = ParseEntry (dumpFileReader, out isLastEntry);
+					ParseEntry (dumpFileReader, out isLastEntry);
 				}
 				Console.WriteLine ("Parsing complete. Now at {0:X4}", dumpFileReader.Position);
 			}
@@ -488,8 +487,7 @@ namespace GarveZa
 		{
 			// Treats the value as 100-ns ticks since 1601 UTC and shows it in local time. A value
 			// above long.MaxValue becomes negative after the cast and makes FromFileTime throw.
-			string s = DateTime.FromFileTime ((long)fileTime).ToString("yyyy-MM-dd HH:mm:ss.ffffff %K");
-			return s;
+			return DateTime.FromFileTime ((long)fileTime).ToString("yyyy-MM-dd HH:mm:ss.ffffff %K");
 		}
 		
 		/// <summary>
