@@ -263,7 +263,7 @@ namespace GarveZa
 
 			// Skip to the end of the header
 			this.ReadBytesFromStream(reader,
-			                         indxHdr.IndexEntryOffset + 24 - (int)(reader.Position - headerStart));
+			                         indxHdr.IndexEntryOffset + indxHdr.OffsetExcluded - (int)(reader.Position - headerStart));
             return indxHdr;
 		}
 		
